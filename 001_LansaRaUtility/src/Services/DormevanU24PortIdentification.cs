@@ -1,0 +1,8 @@
+namespace LansaRa.Utility.Services;
+
+public enum DormevanU24PortIdentification
+{
+    LansaRa,
+    Other,
+    Unknown
+}
