@@ -58,7 +58,7 @@ public static class DeviceSettingsPresentation
             DeviceSettingKind.AverageSamples => Number(status.AverageSamples),
             DeviceSettingKind.UpdateRate => status.UpdateRate switch
             {
-                DormevanU24UpdateRate.XSlow => "XSLOW",
+                DormevanU24UpdateRate.ExtraSlow => "XSLOW",
                 DormevanU24UpdateRate.Slow => "SLOW",
                 DormevanU24UpdateRate.Normal => "NORM",
                 DormevanU24UpdateRate.Fast => "FAST",

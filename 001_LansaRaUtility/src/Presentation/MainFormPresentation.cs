@@ -33,7 +33,7 @@ public static class MainFormPresentation
 
     internal static bool IsMeasurementStatusVisible(DormevanU24MeasurementStatus? status)
     {
-        return status is DormevanU24MeasurementStatus.NoData or DormevanU24MeasurementStatus.Hold;
+        return status is DormevanU24MeasurementStatus.Under or DormevanU24MeasurementStatus.Over;
     }
 
     public static MainFormViewState Create(
@@ -52,7 +52,7 @@ public static class MainFormPresentation
 
         var measurement = connected ? state.LatestMeasurement : null;
         var status = connected ? state.LatestStatus : null;
-        var logging = loggingDisplayOverride || status?.LoggingState == DormevanU24LoggingState.Running;
+        var logging = loggingDisplayOverride || status?.LoggingState == DormevanU24LoggingState.Logging;
 
         return new MainFormViewState(
             DeviceNameText: status?.DeviceName ?? string.Empty,
@@ -71,7 +71,7 @@ public static class MainFormPresentation
             PowerEnabled: operable,
             LoggingEnabled: operable,
             LogDownloadEnabled: operable
-                && status?.LoggingState == DormevanU24LoggingState.Stopped,
+                && status?.LoggingState == DormevanU24LoggingState.DataAvailable,
             SettingsEnabled: operable,
             CommandTestEnabled: connected && idle && state.CommunicationMode is CommunicationMode.Normal or CommunicationMode.CommandTest,
             RawSendEnabled: connected && idle && commandTest,

@@ -25,5 +25,5 @@ public sealed record DormevanU24LogRecord(
     DormevanU24DataValidity DataValidity);
 
 public sealed record DormevanU24LogData(
-    DormevanU24LogMetadata Metadata,
+    DormevanU24LogMetadata? Metadata,
     IReadOnlyList<DormevanU24LogRecord> Records);

@@ -157,8 +157,8 @@ public static class DormevanU24CommandBuilder
 
 	private static string Build(string payload, DormevanU24ChecksumMode mode) => mode switch
 	{
-		DormevanU24ChecksumMode.Disabled => payload,
-		DormevanU24ChecksumMode.Plus1 or DormevanU24ChecksumMode.Plus2 => DormevanU24Checksum.Append(payload),
+		DormevanU24ChecksumMode.Off => payload,
+		DormevanU24ChecksumMode.Check or DormevanU24ChecksumMode.Verify => DormevanU24Checksum.Append(payload),
 		_ => throw new ArgumentOutOfRangeException(nameof(mode))
 	};
 }

@@ -99,6 +99,7 @@ public sealed class DormevanU24SerialTransport : IDormevanU24Transport, IAsyncDi
 	public Task OpenAsync(CancellationToken cancellationToken = default)
 	{
 		cancellationToken.ThrowIfCancellationRequested();
+		SerialReceiveChannel session;
 
 		lock (this.lifecycleSync)
 		{
@@ -112,7 +113,7 @@ public sealed class DormevanU24SerialTransport : IDormevanU24Transport, IAsyncDi
 			// Create the new receive session before subscribing to
 			// SerialPort.DataReceived, whose callback runs on an unspecified
 			// BCL thread. The session remains single-reader per ReadAsync caller.
-			var session = new SerialReceiveChannel();
+			session = new SerialReceiveChannel();
 			SerialDataReceivedEventHandler dataReceived = (_, _) => this.HandleDataReceived(session);
 			SerialErrorReceivedEventHandler errorReceived = (_, args) => this.HandleReceiveFailure(
 				session,
