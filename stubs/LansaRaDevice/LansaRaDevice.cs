@@ -175,7 +175,8 @@ internal static class LansaRaDevice
         "LP" => Integer(value, 0, 1),
         "PR" => Integer(value, 1, 60),
         "PO" => Integer(value, 0, 60),
-        _ => Integer(value, 0, 2)
+        "CS" => Integer(value, 0, 2),
+        _ => null
     };
 
     private static string? Token(string value, int maximumLength) =>
