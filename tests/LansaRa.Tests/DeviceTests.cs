@@ -217,6 +217,22 @@ public sealed class DeviceTests
     }
 
     [Fact]
+    public async Task ConnectWaitsWhileARawSessionHoldsTheLine()
+    {
+        var transport = new ScriptedTransport([Status(0)], [Record]);
+        var client = new DormevanU24ProtocolClient(transport, TimeSpan.FromMilliseconds(500), TimeSpan.FromMilliseconds(500));
+        await client.ConnectAsync(CancellationToken.None);
+        await using DormevanU24RawSession session = await client.BeginRawSessionAsync(CancellationToken.None);
+
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.ConnectAsync(cancel.Token));
+
+        Assert.True(transport.IsOpen);
+        await session.SendLineAsync("RD");
+        Assert.Equal(Record, await session.ReadLineAsync());
+    }
+
+    [Fact]
     public async Task DisconnectAndConnectAgain()
     {
         var (device, transport) = await ConnectedAsync(0, [Status(0)]);

@@ -42,6 +42,14 @@ public sealed class SerialTransportTests
         }
     }
 
+    [Fact]
+    public async Task AWriteCancelledWhileItRunsIsReportedAsWritten()
+    {
+        using var cancel = new CancellationTokenSource();
+
+        await DormevanU24SerialTransport.RunSynchronousWriteAsync(cancel.Cancel, cancel.Token);
+    }
+
     private static async Task<string> ReadAsync(DormevanU24SerialTransport transport, int count)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));

@@ -29,13 +29,13 @@ internal sealed class DormevanU24ProtocolClient
     }
     public async Task<DormevanU24Status> ConnectAsync(CancellationToken cancellationToken)
     {
+        await transactionGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            await transport.OpenAsync(cancellationToken).ConfigureAwait(false);
-            lineReader = new DormevanU24LineReader(transport, 256);
-            await transactionGate.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
+                await transport.OpenAsync(cancellationToken).ConfigureAwait(false);
+                lineReader = new DormevanU24LineReader(transport, 256);
                 string first = await SendAndReadLineAsync("ST", normalTimeout, cancellationToken).ConfigureAwait(false);
                 if (!DormevanU24Checksum.TrySplit(first, out _, out _))
                 {
@@ -60,14 +60,14 @@ internal sealed class DormevanU24ProtocolClient
                 checksumMode = status.ChecksumMode;
                 return status;
             }
-            finally { transactionGate.Release(); }
+            catch
+            {
+                checksumMode = null;
+                await CloseAfterFailureAsync().ConfigureAwait(false);
+                throw;
+            }
         }
-        catch
-        {
-            checksumMode = null;
-            await CloseAfterFailureAsync().ConfigureAwait(false);
-            throw;
-        }
+        finally { transactionGate.Release(); }
     }
     public async Task DisconnectAsync(CancellationToken cancellationToken)
     {

@@ -221,7 +221,6 @@ public sealed class DormevanU24SerialTransport : IDormevanU24Transport, IAsyncDi
 		ArgumentNullException.ThrowIfNull(write);
 		cancellationToken.ThrowIfCancellationRequested();
 		await Task.Run(write).ConfigureAwait(false);
-		cancellationToken.ThrowIfCancellationRequested();
 	}
 
 	/// <summary>
