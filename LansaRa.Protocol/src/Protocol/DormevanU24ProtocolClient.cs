@@ -179,8 +179,8 @@ internal sealed class DormevanU24ProtocolClient
                 await WriteRawLineCoreAsync(DormevanU24Checksum.Append("RS"), linked.Token).ConfigureAwait(false);
                 await ReadCheckedStopResponseAsync(sessionId, linked.Token).ConfigureAwait(false);
             }
-            string stopCommand = checkedMode ? DormevanU24Checksum.Append("ST") : "ST";
-            await WriteRawLineCoreAsync(stopCommand, linked.Token).ConfigureAwait(false);
+            string statusCommand = checkedMode ? DormevanU24Checksum.Append("ST") : "ST";
+            await WriteRawLineCoreAsync(statusCommand, linked.Token).ConfigureAwait(false);
             string statusLine = await ReadRawLineAsync(sessionId, linked.Token).ConfigureAwait(false);
             var status = ParseRecoveryStatus(statusLine, checkedMode);
             checksumMode = status.ChecksumMode;
