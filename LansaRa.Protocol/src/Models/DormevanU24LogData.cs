@@ -1,5 +1,3 @@
-using LansaRa.Protocol.Models;
-
 namespace LansaRa.Protocol.Models;
 
 public sealed record DormevanU24BasicResponse(string Command, DormevanU24ResponseKind Kind);
